@@ -218,7 +218,25 @@ namespace Spartacus.Utility
             }
         }
 
-       
+        /// <summary>
+        /// 获取服务的命令行。
+        /// </summary>
+        private static unsafe string? GetServiceImagePath(SafeHandle serviceHandle)
+        {
+            // The first call only learns the size of the configuration; the second fills a buffer
+            // of that size.
+            NativeMethods.QueryServiceConfig(serviceHandle, null, 0, out uint bytesNeeded);
+            byte[] buffer = new byte[bytesNeeded];
+            fixed (byte* config = buffer)
+            {
+                if (!NativeMethods.QueryServiceConfig(serviceHandle, config, bytesNeeded, out bytesNeeded))
+                {
+                    throw new Win32Exception();
+                }
+
+                return Marshal.PtrToStringAuto(((NativeMethods.QUERY_SERVICE_CONFIG*)config)->lpBinaryPathName);
+            }
+        }
 
         /// <summary>
         /// 查找一个未被使用的 TCP 端口号。
@@ -319,15 +337,6 @@ namespace Spartacus.Utility
                 {
                     if (status.dwCurrentState != SERVICE_STATUS_STATE.SERVICE_STOP_PENDING)
                     {
-                        var data = new NativeMethods.SERVICE_CONTROL_STATUS_REASON_PARAMSW();
-                        if (!NativeMethods.ControlService(serviceHandle, SERVICE_CONTROL.SERVICE_CONTROL_STOP, &data))
-                        {
-                            throw new Win32Exception();
-                        }
-
-                        // A second stop control is sent right after the first, and its failure
-                        // also throws, so a call that the manager rejects once the stop is already
-                        // pending surfaces as an exception.
                         if (!NativeMethods.ControlService(serviceHandle, SERVICE_CONTROL_STOP, out NativeMethods.SERVICE_STATUS stopStatus))
                         {
                             throw new Win32Exception();
