@@ -312,6 +312,8 @@ namespace Spartacus.Utility
                             process.Kill();
                         }
 
+                        process?.Dispose();
+
                         // Deletion only marks the service for removal; it is finished by the
                         // manager once all handles to it are closed, including the one released at
                         // the end of this block.
