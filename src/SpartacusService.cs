@@ -150,7 +150,7 @@ namespace Spartacus.Utility
             {
                 // The image path is quoted so a folder with spaces is passed as one argument; the
                 // port argument follows after a single space.
-                var serviceHandle = NativeMethods.CreateService(scManagerHandle, serviceName, null, SERVICE_ALL_ACCESS, CONFIG_SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS, CONFIG_START_TYPE.SERVICE_AUTO_START, CONFIG_ERROR_CONTROL.SERVICE_ERROR_NORMAL, $"\"{image}\" {string.Join(" ", parameters)}", null, null, null, null, null);
+                var serviceHandle = NativeMethods.CreateService(scManagerHandle, serviceName, null, SERVICE_ALL_ACCESS, CONFIG_SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS, CONFIG_START_TYPE.SERVICE_AUTO_START, CONFIG_ERROR_CONTROL.SERVICE_ERROR_NORMAL, $"\"{image}\" {parameters}", null, null, null, null, null);
                 if (serviceHandle.IsInvalid)
                 {
                     throw new Win32Exception();
