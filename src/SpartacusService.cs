@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.ConstrainedExecution;
@@ -256,7 +257,7 @@ namespace Spartacus.Utility
             // The search starts at the default port and moves upward, e.g. with 8080 and 8081
             // listening it returns 8082; only ports currently listening on TCP are skipped, and
             // the range stops below 65535.
-            for (int port = defaultPort; port < 65535; port++)
+            for (int port = defaultPort; port < IPEndPoint.MaxPort; port++)
             {
                 if (!portSet.Contains(port))
                     return port;
