@@ -182,7 +182,7 @@ namespace Spartacus.Utility
         }
 
         /// <summary>
-        /// 查判断用服务是否正在运行。
+        /// 判断应用服务是否正在运行。
         /// </summary>
         public static bool IsRunning()
         {
