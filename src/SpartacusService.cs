@@ -373,7 +373,7 @@ namespace Spartacus.Utility
             static async Task<bool> WaitForStatusAsync(SafeHandle serviceHandle, SERVICE_STATUS_STATE state, TimeSpan timeout)
             {
                 var watch = Stopwatch.StartNew();
-                var timeSpan = TimeSpan.FromMilliseconds(100);
+                var pollInterval = TimeSpan.FromMilliseconds(100);
                 // Polls every 100 ms until the state matches or the timeout has elapsed; a zero or
                 // negative timeout returns false without querying.
                 while (watch.Elapsed < timeout)
@@ -388,7 +388,7 @@ namespace Spartacus.Utility
                         return true;
                     }
 
-                    await Task.Delay(timeSpan);
+                    await Task.Delay(pollInterval);
                 }
 
                 return false;
