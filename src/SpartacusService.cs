@@ -157,7 +157,7 @@ namespace Spartacus.Utility
                 return serviceHandle;
             }
 
-            static unsafe bool StartService(SafeHandle serviceHandle)
+            static bool StartService(SafeHandle serviceHandle)
             {
                 NativeMethods.SERVICE_STATUS status;
                 if (!NativeMethods.QueryServiceStatus(serviceHandle, out status))
@@ -325,7 +325,7 @@ namespace Spartacus.Utility
                 }
             }
 
-            static unsafe void StopService(SafeHandle serviceHandle)
+            static void StopService(SafeHandle serviceHandle)
             {
                 NativeMethods.SERVICE_STATUS status;
                 if (!NativeMethods.QueryServiceStatus(serviceHandle, out status))
@@ -337,7 +337,7 @@ namespace Spartacus.Utility
                 {
                     if (status.dwCurrentState != SERVICE_STATUS_STATE.SERVICE_STOP_PENDING)
                     {
-                        if (!NativeMethods.ControlService(serviceHandle, SERVICE_CONTROL_STOP, out NativeMethods.SERVICE_STATUS stopStatus))
+                        if (!NativeMethods.ControlService(serviceHandle, SERVICE_CONTROL_STOP, out _))
                         {
                             throw new Win32Exception();
                         }
