@@ -354,8 +354,7 @@ namespace Spartacus.Utility
                 }
 
                 NativeMethods.SERVICE_STATUS_PROCESS status = default;
-                uint bytesNeeded;
-                if (!NativeMethods.QueryServiceStatusEx(serviceHandle, SERVICE_STATUS_QUERY.SC_STATUS_PROCESS_INFO, (byte*)&status, (uint)sizeof(NativeMethods.SERVICE_STATUS_PROCESS), out bytesNeeded))
+                if (!NativeMethods.QueryServiceStatusEx(serviceHandle, SERVICE_STATUS_QUERY.SC_STATUS_PROCESS_INFO, (byte*)&status, (uint)sizeof(NativeMethods.SERVICE_STATUS_PROCESS), out _))
                 {
                     return false;
                 }
